@@ -72,7 +72,7 @@ namespace DBclass
 			try 
 			{
 				debug("执行语句为："+mySql);
-				pmyConnOpen();
+				pmyConnOpen(myCommand);
 				return myCommand.ExecuteNonQuery();
 			}
 			catch(Exception e)
@@ -101,7 +101,7 @@ namespace DBclass
 			try 
 			{
 				debug("执行语句为："+scmd.CommandText.ToString());
-				pmyConnOpen();
+				pmyConnOpen(scmd);
 				return scmd.ExecuteNonQuery();
 			}
 			catch(Exception e)
@@ -130,7 +130,7 @@ namespace DBclass
 			try 
 			{
 				debug("执行语句为："+mySql);
-				pmyConnOpen();
+				pmyConnOpen(myCommand);
 				SqlDataReader objReader = myCommand.ExecuteReader();
 				if(objReader.Read()){
 					return 1;
@@ -161,7 +161,7 @@ namespace DBclass
 			try 
 			{
 				debug("执行语句为："+scmd.CommandText.ToString());
-				pmyConnOpen();
+				pmyConnOpen(scmd);
 				SqlDataReader objReader = scmd.ExecuteReader();
 				if(objReader.Read()){
 					return 1;
@@ -218,7 +218,7 @@ namespace DBclass
 			try
 			{
 				debug("执行语句为："+mySql);
-				pmyConnOpen();
+				pmyConnOpen(Adapt.SelectCommand);
 				Adapt.Fill(Ds,myTable); 
 				return Ds;
 			}
@@ -249,7 +249,7 @@ namespace DBclass
 			try
 			{
 				debug("执行语句为："+scmd.CommandText.ToString());
-				pmyConnOpen();
+				pmyConnOpen(scmd);
 				Adapt.Fill(Ds,myTable); 
 				return Ds;
 			}
@@ -336,7 +336,7 @@ namespace DBclass
 			try
 			{
 				debug("执行语句为："+mySql);
-				pmyConnOpen();
+				pmyConnOpen(myCommand);
 				SqlDataReader objReader= myCommand.ExecuteReader(CommandBehavior.CloseConnection);
 				return objReader;
 			}
@@ -364,7 +364,7 @@ namespace DBclass
 			try
 			{
 				debug("执行语句为："+mySql);
-				    pmyConnOpen();
+				    pmyConnOpen(myCommand);
 				return (int)myCommand.ExecuteScalar();
 			}
 			catch(Exception e)
@@ -389,7 +389,7 @@ namespace DBclass
 			SqlCommand myCommand = new SqlCommand(mySql,pmyConn);
 			try 
 			{
-				pmyConnOpen();
+				pmyConnOpen(myCommand);
 				object objRet = myCommand.ExecuteScalar();
 				if(object.Equals(objRet,null)){
 					throw new Exception("object unavailable!");
@@ -434,6 +434,7 @@ namespace DBclass
 		{
 			SqlCommand command = new SqlCommand(ProcName, pmyConn);
 			command.CommandType=CommandType.StoredProcedure;
+			if (trans.Count > 0) command.Transaction=trans.Peek();
 			foreach(SqlParameter parameter in parameters)
 			{
 				command.Parameters.Add(parameter);
@@ -526,7 +527,7 @@ namespace DBclass
 		{ 
 			String strSql="select max("+field+") from "+table;
 			DataSet ds = this.ExecuteSqlDs(strSql,"max");
-			if(ds.Tables[0]==null) return -1;
+			if(ds.Tables.Count==0) return -1;
 			if(ds.Tables[0].Rows.Count>0)
 			{
 				if(ds.Tables[0].Rows[0].ItemArray[0].ToString()=="") return 1;
@@ -551,7 +552,7 @@ namespace DBclass
 			try
 			{
 				debug("执行语句为："+strSql);
-				pmyConnOpen();
+				pmyConnOpen(myCommand);
 				return((int)myCommand.ExecuteScalar()>0);
 			}
 			catch(Exception e)
@@ -630,6 +631,12 @@ namespace DBclass
 		{
 			if (trans.Count > 0) return;
 			pmyConn.Open();
+		}
+
+		private void pmyConnOpen(SqlCommand cmd)
+		{
+			pmyConnOpen();
+			if (trans.Count > 0) cmd.Transaction=trans.Peek();
 		}
 
 		private void pmyConnClose()
