@@ -55,13 +55,13 @@ namespace DBClass
 
 			//获得虚拟目录
 
-			string[] dArray=d.Split('\\');
+			string[] dArray=d.Split(Path.DirectorySeparatorChar);
 
 			StreamWriter sw=default(StreamWriter);
-			sw = new StreamWriter(File.Open (Environment.GetFolderPath (Environment.SpecialFolder.DesktopDirectory) + "\\物料管理系统.url", FileMode.Create, FileAccess.Write));
+			sw = new StreamWriter(File.Open (Environment.GetFolderPath (Environment.SpecialFolder.DesktopDirectory) + Path.DirectorySeparatorChar + "物料管理系统.url", FileMode.Create, FileAccess.Write));
 			sw.WriteLine("[InternetShortcut]");
 			sw.WriteLine("URL=http://localhost/" + dArray[dArray.Length-2] + "/newlogin.aspx");
-			sw.WriteLine ("IconFile=" + d.Substring(0,d.LastIndexOf("\\"))+"\\kaoqin.ico");
+			sw.WriteLine ("IconFile=" + d.Substring(0,d.LastIndexOf(Path.DirectorySeparatorChar))+Path.DirectorySeparatorChar+"kaoqin.ico");
 			sw.WriteLine("IconIndex=0");
 			sw.Flush();
 			sw.Close();
@@ -70,7 +70,7 @@ namespace DBClass
 		public override void Uninstall(IDictionary savedState)
 		{
 			//删除快捷方式
-			string filepath=Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory)+"\\物料管理系统.url";
+			string filepath=Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory)+Path.DirectorySeparatorChar+"物料管理系统.url";
 			if(File.Exists(filepath))
 			{
 				File.Delete(filepath);
