@@ -181,7 +181,7 @@ class Session(socketserver.StreamRequestHandler):
 		self.size = struct.unpack_from('<I', data, 8)[0]
 		start, length = struct.unpack_from('<HH', data, 68)
 		name = data[start:start + 2 * length].decode('utf-16-le') or 'master'
-		self.db = sqlite3.connect(os.path.join(sys.argv[1], name + '.db'), isolation_level=None, check_same_thread=False)
+		self.db = sqlite3.connect(os.path.join(sys.argv[1], name + '.db'), isolation_level=None)
 		self.db.execute('create table if not exists _procs(name text primary key, body text)')
 		ack = b'\x01\x74\x00\x00\x04' + bvarchar('sqlserver.py') + bytes([16, 0, 0, 0])
 		return (envchange(1, bvarchar(name), bvarchar('master')) + envchange(7, b'\x05' + COLLATION, b'\x00')

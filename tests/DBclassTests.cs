@@ -130,6 +130,10 @@ namespace DBClass.Tests
 			SqlCommand cmd=new SqlCommand("select name from ds_goods where id>@id");
 			cmd.Parameters.AddWithValue("@id",1);
 			Assert.Equal(2,db.ExecuteSqlDs(cmd,"goods").Tables["goods"].Rows.Count);
+			cmd=new SqlCommand("insert into ds_goods values (4,@name)");
+			cmd.Parameters.AddWithValue("@name",new string('料',5000));
+			db.ExecuteSql(cmd);
+			Assert.Equal(new string('料',5000),db.ExecuteSqlDs("select name from ds_goods where id=4","long").Tables["long"].Rows[0][0]);
 			Assert.Empty(db.ExecuteSqlDs("select * from no_table","goods").Tables);
 			Assert.Empty(db.ExecuteSqlDs(new SqlCommand("select * from no_table"),"goods").Tables);
 		}
