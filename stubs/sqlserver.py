@@ -225,13 +225,10 @@ class Session(socketserver.StreamRequestHandler):
 		name = name.split('.')[-1].strip('[]').lower()
 		args = parameters(body, pos)
 		if name == 'sp_executesql':
-			sql = args.pop(0)[1]
+			found = (args.pop(0)[1],)
 		else:
 			found = self.db.execute('select body from _procs where name=?', (name,)).fetchone()
-			if not found:
-				return error("Could not find stored procedure '%s'." % name) + b'\x79' + struct.pack('<i', 0) + done(DONEPROC, ERROR)
-			sql = found[0]
-		out, status, failed = self.run(sql, dict(args), DONEINPROC)
+		out, status, failed = self.run(found[0], dict(args), DONEINPROC) if found else (error("Could not find stored procedure '%s'." % name), 0, True)
 		return out + b'\x79' + struct.pack('<i', status) + done(DONEPROC, ERROR if failed else 0)
 
 	def transaction(self, body):

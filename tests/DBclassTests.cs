@@ -205,11 +205,10 @@ namespace DBClass.Tests
 			Table("id_goods");
 			Assert.Equal(4,db.GetNextID("id_goods","id"));
 			Assert.Equal(-1,db.GetNextID("no_table","id"));
+			Assert.True(db.KeyExist("id_goods","name","螺母"));
+			Assert.False(db.KeyExist("id_goods","name","扳手"));
 			db.ExecuteSql("delete from id_goods");
 			Assert.Equal(1,db.GetNextID("id_goods","id"));
-			Table("key_goods");
-			Assert.True(db.KeyExist("key_goods","name","螺母"));
-			Assert.False(db.KeyExist("key_goods","name","扳手"));
 		}
 
 		[Fact]
