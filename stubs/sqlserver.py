@@ -238,6 +238,10 @@ class Session(socketserver.StreamRequestHandler):
 			if request == 5:
 				self.db.execute('begin')
 				return envchange(8, descriptor, b'\x00') + done(DONE, 0)
+			name = body[3:3 + body[2]].decode('utf-16-le') if request in (8, 9) else ''
+			if request == 9 or name:
+				self.db.execute(('savepoint "%s"' if request == 9 else 'rollback to "%s"') % name)
+				return done(DONE, 0)
 			if request in (7, 8):
 				self.db.execute('commit' if request == 7 else 'rollback')
 				return envchange(request + 2, b'\x00', descriptor) + done(DONE, 0)

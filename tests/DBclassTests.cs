@@ -50,17 +50,6 @@ namespace DBClass.Tests
 	{
 	}
 
-	/// <summary>
-	/// 能关闭共享连接的DBclass，用于出错后没有关闭连接的方法.
-	/// </summary>
-	public class TestDB : DBclass.DBclass
-	{
-		public void CloseConnection()
-		{
-			pmyConn.Close();
-		}
-	}
-
 	public class DBclassTests
 	{
 		[Fact]
@@ -76,7 +65,7 @@ namespace DBClass.Tests
 	public class DBclassServerTests
 	{
 		private SqlServerFixture server;
-		private TestDB db=new TestDB();
+		private DBclass.DBclass db=new DBclass.DBclass();
 
 		public DBclassServerTests(SqlServerFixture server)
 		{
@@ -119,6 +108,10 @@ namespace DBClass.Tests
 			SqlCommand cmd=new SqlCommand("select * from scalar_goods where id=@id");
 			cmd.Parameters.AddWithValue("@id",2);
 			Assert.Equal(1,db.ExecScalar(cmd));
+			db.BeginTransaction();
+			Assert.Equal(1,db.ExecScalar("select * from scalar_goods where id=1"));
+			Assert.Equal(1,db.ExecuteSql("insert into scalar_goods values (4,'扳手')"));
+			db.Commit();
 		}
 
 		[Fact]
@@ -167,7 +160,8 @@ namespace DBClass.Tests
 				Assert.Equal("垫圈",reader.GetString(0));
 			}
 			Assert.Null(db.ExecuteSqlDataReader("select * from no_table"));
-			db.CloseConnection();
+			Assert.Null(db.ExecuteSqlDataReader(""));
+			Assert.Equal(1,db.ExecScalar("select * from reader_goods"));
 		}
 
 		[Fact]
@@ -186,8 +180,10 @@ namespace DBClass.Tests
 			Table("proc_goods");
 			db.ExecuteSql("create procedure add_goods @id int, @name nvarchar(50) as insert into proc_goods values (@id,@name); select count(*) from proc_goods; return @id*10");
 			int rows;
+			Assert.Throws<SqlException>(()=>db.RunProcedure("no_goods",new IDataParameter[0],out rows));
 			Assert.Equal(40,db.RunProcedure("add_goods",new IDataParameter[] { new SqlParameter("@id",4),new SqlParameter("@name","扳手") },out rows));
 			Assert.Equal(1,rows);
+			Assert.Throws<InvalidOperationException>(()=>db.RunProcedure("",new IDataParameter[0]));
 			using(SqlDataReader reader=db.RunProcedure("add_goods",new IDataParameter[] { new SqlParameter("@id",5),new SqlParameter("@name","钳子") }))
 			{
 				Assert.True(reader.Read());
@@ -195,6 +191,7 @@ namespace DBClass.Tests
 			}
 			Assert.Equal(6,db.RunProcedure("add_goods",new IDataParameter[] { new SqlParameter("@id",6),new SqlParameter("@name","锤子") },"count").Tables["count"].Rows[0][0]);
 			DataSet ds=new DataSet();
+			Assert.Throws<SqlException>(()=>db.RunProcedure("no_goods",new IDataParameter[0],ds,"count"));
 			db.RunProcedure("add_goods",new IDataParameter[] { new SqlParameter("@id",7),new SqlParameter("@name","锯") },ds,"count");
 			Assert.Equal(7,ds.Tables["count"].Rows[0][0]);
 		}
@@ -216,12 +213,48 @@ namespace DBClass.Tests
 		{
 			Table("trans_goods");
 			db.BeginTransaction();
+			Assert.Equal(3,new DBclass.DBclass().ExecuteCount("select count(*) from trans_goods"));
 			Assert.Equal(1,db.ExecuteSql("insert into trans_goods values (4,'扳手')"));
+			db.BeginTransaction();
+			Assert.Equal(1,db.ExecuteSql("insert into trans_goods values (6,'锤子')"));
+			db.Rollback();
 			db.Commit();
 			db.BeginTransaction();
 			Assert.Equal(1,db.ExecuteSql("insert into trans_goods values (5,'钳子')"));
 			db.Rollback();
 			Assert.Equal(4,db.ExecuteCount("select count(*) from trans_goods"));
+			db.ExecuteSql("create procedure trans_count as select count(*) from trans_goods");
+			db.BeginTransaction();
+			Assert.Equal(1,db.ExecuteSql("insert into trans_goods values (5,'钳子')"));
+			using(SqlDataReader reader=db.ExecuteSqlDataReader("select * from trans_goods where id=5"))
+			{
+				Assert.True(reader.Read());
+			}
+			using(SqlDataReader reader=db.RunProcedure("trans_count",new IDataParameter[0]))
+			{
+				Assert.True(reader.Read());
+			}
+			Assert.Single(db.ExecuteSqlDsReapter("select * from trans_goods where id=5",0,1,"page").Tables["page"].Rows);
+			Assert.Single(db.ExecuteSqlChannelReapter("select * from trans_goods where id=5","select 1","a","b").Tables["a"].Rows);
+			db.Commit();
+			Assert.Equal(5,db.ExecuteCount("select count(*) from trans_goods"));
+		}
+
+		[Fact]
+		public void TransactionFailuresAreThrown()
+		{
+			Table("fail_goods");
+			using(SqlDataReader reader=db.ExecuteSqlDataReader("select * from fail_goods"))
+			{
+				Assert.Throws<InvalidOperationException>(()=>db.BeginTransaction());
+			}
+			db.BeginTransaction();
+			Assert.Equal(1,db.ExecuteSql("insert into fail_goods values (4,'扳手')"));
+			using(SqlDataReader reader=db.ExecuteSqlDataReader("select * from fail_goods"))
+			{
+				Assert.Throws<InvalidOperationException>(()=>db.Commit());
+			}
+			Assert.Equal(3,db.ExecuteCount("select count(*) from fail_goods"));
 		}
 	}
 }

@@ -15,7 +15,7 @@ namespace DBclass
 				       	|| gov.ixmenix.desktop.App.Connect["desktop"].ToString()==""
 						?strTestConn:gov.ixmenix.desktop.App.Connect["desktop"].ToString();
 
-		protected static SqlConnection myConn=new SqlConnection(strConn);
+		protected SqlConnection myConn=new SqlConnection(strConn);
 
 		private Stack<SqlTransaction> trans = new Stack<SqlTransaction>();
 		protected static string mySql;
@@ -131,9 +131,11 @@ namespace DBclass
 			{
 				debug("执行语句为："+mySql);
 				pmyConnOpen(myCommand);
-				SqlDataReader objReader = myCommand.ExecuteReader();
-				if(objReader.Read()){
-					return 1;
+				using(SqlDataReader objReader = myCommand.ExecuteReader())
+				{
+					if(objReader.Read()){
+						return 1;
+					}
 				}
 				return 0;
 			}
@@ -162,9 +164,11 @@ namespace DBclass
 			{
 				debug("执行语句为："+scmd.CommandText.ToString());
 				pmyConnOpen(scmd);
-				SqlDataReader objReader = scmd.ExecuteReader();
-				if(objReader.Read()){
-					return 1;
+				using(SqlDataReader objReader = scmd.ExecuteReader())
+				{
+					if(objReader.Read()){
+						return 1;
+					}
 				}
 				return 0;
 			}
@@ -277,6 +281,7 @@ namespace DBclass
 			debug("现在执行的是DBClass中的ExecuteSqlDsReapter(string,int,int,string)方法，返回类型为：DataSet ");
 
 			SqlCommand Cmd=new SqlCommand(mySql,pmyConn); 
+			if (trans.Count > 0) Cmd.Transaction=trans.Peek();
 			SqlDataAdapter Adapt=new SqlDataAdapter(Cmd); 
 			DataSet Ds=new DataSet();
 
@@ -301,6 +306,7 @@ namespace DBclass
 		{
 			SqlCommand Cmd1=new SqlCommand(mySql1,pmyConn);
 			SqlCommand Cmd2=new SqlCommand(mySql2,pmyConn);
+			if (trans.Count > 0) Cmd1.Transaction=Cmd2.Transaction=trans.Peek();
 
 			SqlDataAdapter Adapt1=new SqlDataAdapter(Cmd1);
 			SqlDataAdapter Adapt2=new
@@ -337,12 +343,13 @@ namespace DBclass
 			{
 				debug("执行语句为："+mySql);
 				pmyConnOpen(myCommand);
-				SqlDataReader objReader= myCommand.ExecuteReader(CommandBehavior.CloseConnection);
+				SqlDataReader objReader= myCommand.ExecuteReader(trans.Count > 0 ? CommandBehavior.Default : CommandBehavior.CloseConnection);
 				return objReader;
 			}
 			catch(Exception e)
 			{
 				debug("异常信息为："+e.ToString());
+				pmyConnClose();
 				return null;
 			}
 			finally
@@ -455,9 +462,15 @@ namespace DBclass
 
 			int result;
 			SqlCommand command=BuildIntCommand(ProcName,parameters);
-			rowsAffected = command.ExecuteNonQuery();
-			result = (int)command.Parameters["ReturnValue"].Value;
-			pmyConnClose();
+			try
+			{
+				rowsAffected = command.ExecuteNonQuery();
+				result = (int)command.Parameters["ReturnValue"].Value;
+			}
+			finally
+			{
+				pmyConnClose();
+			}
 			return result;
 		}
 
@@ -475,7 +488,15 @@ namespace DBclass
 			SqlDataReader returnReader;
 			SqlCommand command=BuildQueryCommand(ProcName,parameters);
 			command.CommandType=CommandType.StoredProcedure;
-			returnReader=command.ExecuteReader(CommandBehavior.CloseConnection);
+			try
+			{
+				returnReader=command.ExecuteReader(trans.Count > 0 ? CommandBehavior.Default : CommandBehavior.CloseConnection);
+			}
+			catch
+			{
+				pmyConnClose();
+				throw;
+			}
 			return returnReader;
 		}
 		
@@ -512,8 +533,14 @@ namespace DBclass
 
 			SqlDataAdapter sqlDA=new SqlDataAdapter();
 			sqlDA.SelectCommand=BuildIntCommand(ProcName,parameters);
-			sqlDA.Fill(myDs,tableName);
-			pmyConnClose();
+			try
+			{
+				sqlDA.Fill(myDs,tableName);
+			}
+			finally
+			{
+				pmyConnClose();
+			}
 
 		}
 
@@ -576,12 +603,14 @@ namespace DBclass
 			try 
 			{
 				pmyConnOpen();
-				SqlTransaction myTrans = pmyConn.BeginTransaction();	
+				SqlTransaction myTrans = trans.Count > 0 ? trans.Peek() : pmyConn.BeginTransaction();	
+				if (trans.Count > 0) myTrans.Save("trans"+trans.Count);
 				trans.Push(myTrans);
 			}
 			catch(Exception e)
 			{
 				debug("异常信息为："+e.ToString());
+				throw;
 			}
 		}
 
@@ -596,13 +625,15 @@ namespace DBclass
 				if (trans.Count > 0)
 				{
 				    SqlTransaction myTrans = trans.Pop();	
-				    myTrans.Commit();
+				    if (trans.Count == 0) myTrans.Commit();
 				    pmyConnClose();
 			    }
 			}
 			catch(Exception e)
 			{
 				debug("异常信息为："+e.ToString());
+				pmyConnClose();
+				throw;
 			}
 		}
 
@@ -617,13 +648,15 @@ namespace DBclass
 				if (trans.Count > 0)
 				{
 					SqlTransaction myTrans = trans.Pop();	
-					myTrans.Rollback();
+					if (trans.Count > 0) myTrans.Rollback("trans"+trans.Count);
+					else myTrans.Rollback();
 					pmyConnClose();
 				}
 			}
 			catch(Exception e)
 			{
 				debug("异常信息为："+e.ToString());
+				pmyConnClose();
 			}
 		}
 
