@@ -57,8 +57,7 @@ namespace DBClass
 
 			string[] dArray=d.Split(Path.DirectorySeparatorChar);
 
-			StreamWriter sw=default(StreamWriter);
-			sw = new StreamWriter(File.Open (Environment.GetFolderPath (Environment.SpecialFolder.DesktopDirectory) + Path.DirectorySeparatorChar + "物料管理系统.url", FileMode.Create, FileAccess.Write));
+			StreamWriter sw = new StreamWriter(File.Open (Environment.GetFolderPath (Environment.SpecialFolder.DesktopDirectory) + Path.DirectorySeparatorChar + "物料管理系统.url", FileMode.Create, FileAccess.Write));
 			sw.WriteLine("[InternetShortcut]");
 			sw.WriteLine("URL=http://localhost/" + dArray[dArray.Length-2] + "/newlogin.aspx");
 			sw.WriteLine ("IconFile=" + d.Substring(0,d.LastIndexOf(Path.DirectorySeparatorChar))+Path.DirectorySeparatorChar+"kaoqin.ico");
