@@ -272,11 +272,11 @@ namespace DBclass
 		/// 返回动态集合，识别分页
 		/// </summary>
 		/// <param name="mySql"></param>
-		/// <param name="repeatestr1">开始位置</param>
-		/// <param name="repeatestr2">每页显示记录数</param>
+		/// <param name="startRecord">开始位置</param>
+		/// <param name="maxRecords">每页显示记录数</param>
 		/// <param name="myTable"></param>
 		/// <returns></returns>
-		public DataSet ExecuteSqlDsReapter(string mySql,int repeatestr1,int repeatestr2,string myTable)
+		public DataSet ExecuteSqlDsReapter(string mySql,int startRecord,int maxRecords,string myTable)
 		{
 			debug("现在执行的是DBClass中的ExecuteSqlDsReapter(string,int,int,string)方法，返回类型为：DataSet ");
 
@@ -288,7 +288,7 @@ namespace DBclass
 			try
 			{
 				debug("执行语句为："+mySql);
-				Adapt.Fill(Ds,repeatestr1,repeatestr2,myTable); 
+				Adapt.Fill(Ds,startRecord,maxRecords,myTable); 
 				return Ds;
 			}
 			catch(Exception e)
