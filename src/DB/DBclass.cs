@@ -100,7 +100,7 @@ namespace DBclass
 			scmd.Connection=pmyConn;
 			try 
 			{
-				debug("执行语句为："+scmd.CommandText.ToString());
+				debug("执行语句为："+scmd.CommandText);
 				pmyConnOpen(scmd);
 				return scmd.ExecuteNonQuery();
 			}
@@ -162,7 +162,7 @@ namespace DBclass
 			scmd.Connection=pmyConn;
 			try 
 			{
-				debug("执行语句为："+scmd.CommandText.ToString());
+				debug("执行语句为："+scmd.CommandText);
 				pmyConnOpen(scmd);
 				using(SqlDataReader objReader = scmd.ExecuteReader())
 				{
@@ -252,7 +252,7 @@ namespace DBclass
 			DataSet Ds=new DataSet();
 			try
 			{
-				debug("执行语句为："+scmd.CommandText.ToString());
+				debug("执行语句为："+scmd.CommandText);
 				pmyConnOpen(scmd);
 				Adapt.Fill(Ds,myTable); 
 				return Ds;
@@ -575,7 +575,7 @@ namespace DBclass
 		{
 			string strSql="select count(*) from "+table+" where "+filed+" = @value";
 			SqlCommand myCommand = new SqlCommand(strSql,pmyConn);
-			myCommand.Parameters.AddWithValue("@value",(object)value ?? "");
+			myCommand.Parameters.AddWithValue("@value",value ?? "");
 			try
 			{
 				debug("执行语句为："+strSql);
