@@ -193,8 +193,7 @@ namespace DBclass
 		/// <returns>过滤后字符串</returns>
 		public string str(string str)
 		{
-			string str1="'"+str.Replace("'","\"")+"'";
-			return str1;
+			return "'"+str.Replace("'","\"")+"'";
 		}
         
 		/// <summary>
@@ -204,8 +203,7 @@ namespace DBclass
 		/// <returns>过滤后字符串</returns>
 		public string sear(string str)
 		{
-			string str1 = str.Replace("'","\"");
-			return str1;
+			return str.Replace("'","\"");
 		}
 
 		/// <summary>
@@ -343,8 +341,7 @@ namespace DBclass
 			{
 				debug("执行语句为："+mySql);
 				pmyConnOpen(myCommand);
-				SqlDataReader objReader= myCommand.ExecuteReader(trans.Count > 0 ? CommandBehavior.Default : CommandBehavior.CloseConnection);
-				return objReader;
+				return myCommand.ExecuteReader(trans.Count > 0 ? CommandBehavior.Default : CommandBehavior.CloseConnection);
 			}
 			catch(Exception e)
 			{
